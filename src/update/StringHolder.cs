@@ -1,0 +1,10 @@
+using System;
+using System.Net.Http;
+
+namespace sp_net_client.update
+{
+    class StringHolder
+    {
+        public String value;
+    }
+}
