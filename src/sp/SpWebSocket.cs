@@ -7,7 +7,7 @@ using WebSocket4Net;
 
 namespace sp_net_client.sp
 {
-	class SpWebSocket : SpSocket
+	partial class SpWebSocket : SpSocket
 	{
 		private WebSocket4Net.WebSocket webSocket;
 
@@ -15,6 +15,7 @@ namespace sp_net_client.sp
 		{
 			string url = "wss://" + server + "/room/" + roomId;
 			Log.log("Server URL: " + url);
+			address = url;
 			webSocket = new WebSocket4Net.WebSocket(url, "", null, null, "", "",
 				WebSocketVersion.Rfc6455, (EndPoint)null, SslProtocols.Tls | SslProtocols.Tls11 | SslProtocols.Tls12, 0);
 		}
@@ -45,11 +46,6 @@ namespace sp_net_client.sp
 			add { webSocket.MessageReceived += value; }
 
 			remove { webSocket.MessageReceived -= value; }
-		}
-
-		public void Open()
-		{
-			webSocket.Open();
 		}
 
 		private void Send(byte[] data, int offset, int length)
