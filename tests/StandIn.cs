@@ -1,0 +1,161 @@
+using System;
+using System.Collections.Concurrent;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Net.Http;
+using System.Security.Cryptography;
+using System.Security.Cryptography.X509Certificates;
+using System.Text;
+using System.Threading;
+using Newtonsoft.Json.Linq;
+using sp_net_client;
+using Xunit;
+
+namespace QUAVAVAN.Podpis.Tests
+{
+    /// <summary>
+    /// The server stand-in (stubs/server/start.sh) on a port of its own, a test certificate with its key in Mono's
+    /// CurrentUser My store, and the program started as a child process; all in a folder of the tests' own.
+    /// </summary>
+    public class StandIn : IDisposable
+    {
+        public static readonly string Root = findRoot();
+        public readonly string home = Path.Combine(Path.GetTempPath(), "quavavan-podpis-tests-" + Process.GetCurrentProcess().Id);
+        public readonly X509Certificate2 certificate;
+        public readonly string digest;
+        public readonly string appData;
+        private readonly List<Process> servers = new List<Process>();
+        private readonly BlockingCollection<string> output = new BlockingCollection<string>();
+        private static int nextPort = 18443 + Process.GetCurrentProcess().Id % 1000;
+
+        public StandIn()
+        {
+            appData = Path.Combine(home, "appdata");
+            Directory.CreateDirectory(Path.Combine(appData, "OBNETIA", "QUAVAVAN.Podpis"));
+            // Mono reads its certificate stores and trust from here, in this process and in the program's
+            Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.Combine(home, "config"));
+            run("openssl req -x509 -newkey rsa:2048 -nodes -keyout user.key -out user.pem -days 30 -subj '/CN=Podpis Test User'"
+                + " && openssl x509 -in user.pem -outform DER -out user.cer"
+                + " && openssl pkcs12 -export -in user.pem -inkey user.key -out user.pfx -passout pass:test -certpbe PBE-SHA1-3DES -keypbe PBE-SHA1-3DES -macalg sha1"
+                + " && certmgr -add -c My user.cer && certmgr -importKey -c -p test My user.pfx");
+            certificate = new X509Certificate2(Path.Combine(home, "user.cer"));
+            digest = Convert.ToBase64String(certificate.GetCertHash());
+            port = start(output);
+        }
+
+        public readonly int port;
+
+        /// <summary>
+        /// Starts a stand-in server and returns its port; its output lines go to lines.
+        /// </summary>
+        public int start(BlockingCollection<string> lines)
+        {
+            int port = Interlocked.Increment(ref nextPort);
+            ProcessStartInfo info = new ProcessStartInfo("bash", Path.Combine(Root, "stubs", "server", "start.sh"));
+            info.UseShellExecute = false;
+            info.RedirectStandardOutput = true;
+            cleanEnvironment(info);
+            info.EnvironmentVariables["PODPIS_PORT"] = port.ToString();
+            info.EnvironmentVariables["PODPIS_STANDIN_HOME"] = Path.Combine(home, "standin");
+            Process server = Process.Start(info);
+            servers.Add(server);
+            server.OutputDataReceived += (s, e) => { if (e.Data != null) lines.Add(e.Data); };
+            server.BeginOutputReadLine();
+            waitFor(lines, "listening", 180);
+            return port;
+        }
+
+        public Process startClient(string link)
+        {
+            // the program as its own build left it, with its exe.config
+            string exe = Path.Combine(Path.GetDirectoryName(typeof(StandIn).Assembly.Location).Replace(Path.Combine(Root, "tests"), Path.Combine(Root, "src")), "QUAVAVAN.Podpis.exe");
+            ProcessStartInfo info = new ProcessStartInfo("mono", exe + " '" + link + "'");
+            info.UseShellExecute = false;
+            cleanEnvironment(info);
+            info.EnvironmentVariables["AppData"] = appData;
+            info.EnvironmentVariables["MONO_IOMAP"] = "all";
+            return Process.Start(info);
+        }
+
+        /// <summary>
+        /// Sends a command's JSON to a room through the stand-in, as the web application would.
+        /// </summary>
+        public void send(string room, string json)
+        {
+            using (HttpClient client = new HttpClient())
+            {
+                client.PostAsync("https://localhost:" + port + "/sp/command/" + room, new StringContent(json, Encoding.UTF8, "application/json")).Result.EnsureSuccessStatusCode();
+            }
+        }
+
+        /// <summary>
+        /// The JSON that the stand-in printed next for the room with the given command.
+        /// </summary>
+        public JObject answer(string room, string command)
+        {
+            return JObject.Parse(waitFor(output, room + ": {\"command\":\"" + command + "\"", 30).Substring(room.Length + 2));
+        }
+
+        public void subscribed(string room, BlockingCollection<string> lines = null)
+        {
+            waitFor(lines ?? output, room + " subscribed", 60);
+        }
+
+        public static string waitFor(BlockingCollection<string> lines, string start, int seconds)
+        {
+            string line;
+            DateTime end = DateTime.Now.AddSeconds(seconds);
+            while (lines.TryTake(out line, end - DateTime.Now > TimeSpan.Zero ? end - DateTime.Now : TimeSpan.Zero))
+            {
+                if (line.StartsWith(start) || start == "listening" && line.Contains(start)) return line;
+            }
+            throw new TimeoutException("Stand-in printed no line starting with " + start);
+        }
+
+        public void verify(JObject payload, byte[] data, HashAlgorithmName hash)
+        {
+            Assert.True(certificate.GetRSAPublicKey().VerifyData(data, Convert.FromBase64String((string)payload["signature"]), hash, RSASignaturePadding.Pkcs1));
+            Assert.Equal(Convert.ToBase64String(certificate.RawData), (string)payload["certificate"]);
+        }
+
+        public void stop(int index)
+        {
+            run("pkill -9 -P " + servers[index].Id + "; kill " + servers[index].Id + "; true");
+        }
+
+        public void Dispose()
+        {
+            for (int i = 0; i < servers.Count; i++) stop(i);
+            Directory.Delete(home, true);
+        }
+
+        public void run(string command)
+        {
+            ProcessStartInfo info = new ProcessStartInfo("bash", "-c \"(" + command.Replace("\"", "\\\"") + ") >> run.log 2>&1\"");
+            info.UseShellExecute = false;
+            info.WorkingDirectory = home;
+            Process.Start(info).WaitForExit();
+        }
+
+        private static void cleanEnvironment(ProcessStartInfo info)
+        {
+            // the test runner's MSBuild settings would steer the stand-in's own build
+            foreach (string name in info.EnvironmentVariables.Keys.Cast<string>().Where(n => n.StartsWith("MSBuild", StringComparison.OrdinalIgnoreCase)).ToList())
+            {
+                info.EnvironmentVariables.Remove(name);
+            }
+        }
+
+        private static string findRoot()
+        {
+            string folder = Path.GetDirectoryName(typeof(StandIn).Assembly.Location);
+            while (!File.Exists(Path.Combine(folder, "stubs", "server", "start.sh"))) folder = Path.GetDirectoryName(folder);
+            return folder;
+        }
+    }
+
+    [CollectionDefinition("stand-in")]
+    public class StandInCollection : ICollectionFixture<StandIn> { }
+}
