@@ -48,6 +48,7 @@ namespace QUAVAVAN.Podpis.Tests
                 // the test runner must not end on the closed socket: the program's handlers go first
                 SpSocket socket = (SpSocket)typeof(SpClient).GetField("spSocket", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(spClient);
                 socket.Closed -= (EventHandler)Delegate.CreateDelegate(typeof(EventHandler), spClient, typeof(SpClient).GetMethod("closedCallback", BindingFlags.NonPublic | BindingFlags.Instance));
+                socket.Error -= (EventHandler<SuperSocket.ClientEngine.ErrorEventArgs>)Delegate.CreateDelegate(typeof(EventHandler<SuperSocket.ClientEngine.ErrorEventArgs>), spClient, typeof(SpClient).GetMethod("errorCallback", BindingFlags.NonPublic | BindingFlags.Instance));
                 socket.Close();
             }
         }

@@ -67,7 +67,7 @@ namespace QUAVAVAN.Podpis.Tests
             return port;
         }
 
-        public Process startClient(string link)
+        public Process startClient(string link, string proxy = null)
         {
             // the program as its own build left it, with its exe.config
             string exe = Path.Combine(Path.GetDirectoryName(typeof(StandIn).Assembly.Location).Replace(Path.Combine(Root, "tests"), Path.Combine(Root, "src")), "QUAVAVAN.Podpis.exe");
@@ -76,6 +76,11 @@ namespace QUAVAVAN.Podpis.Tests
             cleanEnvironment(info);
             info.EnvironmentVariables["AppData"] = appData;
             info.EnvironmentVariables["MONO_IOMAP"] = "all";
+            if (proxy != null)
+            {
+                info.EnvironmentVariables["http_proxy"] = proxy;
+                info.EnvironmentVariables["https_proxy"] = proxy;
+            }
             return Process.Start(info);
         }
 

@@ -46,8 +46,9 @@ namespace sp_net_client.sp
         }
 
         /// <summary>
-        /// Being async void, callers cannot await or catch failures. Every error, including
-        /// unsupported commands, is logged and raised through Error instead.
+        /// Being async void, callers cannot await or catch failures. CONNECT sends nothing, as
+        /// long-polling needs no STOMP session. Every error, including other unsupported commands,
+        /// is logged and raised through Error instead.
         /// </summary>
         public async void Send(StompMessage message)
         {
@@ -75,6 +76,10 @@ namespace sp_net_client.sp
                     // the header.
                     content.Headers.ContentType.MediaType = "application/json";
                     response = await client.PostAsync(this.path + "/fallback/post/" + this.roomId, content);
+                }
+                else if (message.Command == "CONNECT")
+                {
+                    return;
                 }
                 else
                 {
