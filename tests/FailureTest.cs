@@ -61,11 +61,11 @@ namespace QUAVAVAN.Podpis.Tests
             using (System.Diagnostics.Process client = standIn.startClient("quavavan-podpis://localhost:" + port + "/sp?roomId=stopped"))
             {
                 standIn.subscribed("stopped", lines);
-                standIn.stop(1);
+                standIn.stop(port);
                 standIn.run("xdotool search --sync --name '^QUAVAVAN.Podpis error$' key --window %1 Return");
                 Assert.True(client.WaitForExit(30000));
                 Assert.Equal(1, client.ExitCode);
-                Assert.Contains("FATAL APPLICATION ERROR: Network connection to server closed", File.ReadAllText(Path.Combine(standIn.appData, "OBNETIA", "QUAVAVAN.Podpis", "QUAVAVAN.Podpis.log")));
+                Assert.Contains("FATAL APPLICATION ERROR: Network connection to server closed", File.ReadAllText(Path.Combine(standIn.programHome, "QUAVAVAN.Podpis.log")));
             }
         }
     }

@@ -26,14 +26,15 @@ namespace QUAVAVAN.Podpis.Tests
         public readonly X509Certificate2 certificate;
         public readonly string digest;
         public readonly string appData;
-        private readonly List<Process> servers = new List<Process>();
+        public readonly string programHome;
+        private readonly Dictionary<int, Process> servers = new Dictionary<int, Process>();
         private readonly BlockingCollection<string> output = new BlockingCollection<string>();
         private static int nextPort = 18443 + Process.GetCurrentProcess().Id % 1000;
 
         public StandIn()
         {
             appData = Path.Combine(home, "appdata");
-            Directory.CreateDirectory(Path.Combine(appData, "OBNETIA", "QUAVAVAN.Podpis"));
+            programHome = Directory.CreateDirectory(Path.Combine(appData, "OBNETIA", "QUAVAVAN.Podpis")).FullName;
             // Mono reads its certificate stores and trust from here, in this process and in the program's
             Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.Combine(home, "config"));
             run("openssl req -x509 -newkey rsa:2048 -nodes -keyout user.key -out user.pem -days 30 -subj '/CN=Podpis Test User'"
@@ -50,7 +51,7 @@ namespace QUAVAVAN.Podpis.Tests
         /// <summary>
         /// Starts a stand-in server and returns its port; its output lines go to lines.
         /// </summary>
-        public int start(BlockingCollection<string> lines)
+        public int start(BlockingCollection<string> lines, string latestVersion = null)
         {
             int port = Interlocked.Increment(ref nextPort);
             ProcessStartInfo info = new ProcessStartInfo("bash", Path.Combine(Root, "stubs", "server", "start.sh"));
@@ -59,8 +60,9 @@ namespace QUAVAVAN.Podpis.Tests
             cleanEnvironment(info);
             info.EnvironmentVariables["PODPIS_PORT"] = port.ToString();
             info.EnvironmentVariables["PODPIS_STANDIN_HOME"] = Path.Combine(home, "standin");
+            if (latestVersion != null) info.EnvironmentVariables["PODPIS_LATEST"] = latestVersion;
             Process server = Process.Start(info);
-            servers.Add(server);
+            servers[port] = server;
             server.OutputDataReceived += (s, e) => { if (e.Data != null) lines.Add(e.Data); };
             server.BeginOutputReadLine();
             waitFor(lines, "listening", 180);
@@ -71,11 +73,13 @@ namespace QUAVAVAN.Podpis.Tests
         {
             // the program as its own build left it, with its exe.config
             string exe = Path.Combine(Path.GetDirectoryName(typeof(StandIn).Assembly.Location).Replace(Path.Combine(Root, "tests"), Path.Combine(Root, "src")), "QUAVAVAN.Podpis.exe");
-            ProcessStartInfo info = new ProcessStartInfo("mono", exe + " '" + link + "'");
+            ProcessStartInfo info = new ProcessStartInfo("mono", link == null ? exe : exe + " '" + link + "'");
             info.UseShellExecute = false;
             cleanEnvironment(info);
             info.EnvironmentVariables["AppData"] = appData;
             info.EnvironmentVariables["MONO_IOMAP"] = "all";
+            info.EnvironmentVariables["PATH"] = Path.Combine(Root, "stubs", "msiexec") + ":" + info.EnvironmentVariables["PATH"];
+            info.EnvironmentVariables["MSIEXEC_LOG"] = Path.Combine(home, "msiexec.log");
             if (proxy != null)
             {
                 info.EnvironmentVariables["http_proxy"] = proxy;
@@ -125,14 +129,14 @@ namespace QUAVAVAN.Podpis.Tests
             Assert.Equal(Convert.ToBase64String(certificate.RawData), (string)payload["certificate"]);
         }
 
-        public void stop(int index)
+        public void stop(int port)
         {
-            run("pkill -9 -P " + servers[index].Id + "; kill " + servers[index].Id + "; true");
+            run("pkill -9 -P " + servers[port].Id + "; kill " + servers[port].Id + "; true");
         }
 
         public void Dispose()
         {
-            for (int i = 0; i < servers.Count; i++) stop(i);
+            foreach (int server in servers.Keys) stop(server);
             Directory.Delete(home, true);
         }
 
