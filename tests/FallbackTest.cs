@@ -22,15 +22,10 @@ namespace QUAVAVAN.Podpis.Tests
         public void answersThroughTheProxyInFallbackMode()
         {
             ProcessStartInfo info = new ProcessStartInfo("python3", Path.Combine(StandIn.Root, "stubs", "proxy", "proxy.py"));
-            info.UseShellExecute = false;
-            info.RedirectStandardOutput = true;
             info.EnvironmentVariables["PODPIS_PROXY_PORT"] = (standIn.port + 500).ToString();
-            using (Process proxy = Process.Start(info))
+            BlockingCollection<string> proxyLines = new BlockingCollection<string>();
+            using (Process proxy = StandIn.launch(info, proxyLines, 30))
             {
-                BlockingCollection<string> proxyLines = new BlockingCollection<string>();
-                proxy.OutputDataReceived += (s, e) => { if (e.Data != null) proxyLines.Add(e.Data); };
-                proxy.BeginOutputReadLine();
-                StandIn.waitFor(proxyLines, "listening", 30);
                 // Mono never sends loopback names through a proxy: podpis.test reaches the stand-in through it
                 Process client = standIn.startClient("quavavan-podpis://podpis.test:" + standIn.port + "/sp?roomId=fallback", "http://127.0.0.1:" + (standIn.port + 500));
                 try

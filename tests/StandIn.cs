@@ -55,18 +55,26 @@ namespace QUAVAVAN.Podpis.Tests
         {
             int port = Interlocked.Increment(ref nextPort);
             ProcessStartInfo info = new ProcessStartInfo("bash", Path.Combine(Root, "stubs", "server", "start.sh"));
-            info.UseShellExecute = false;
-            info.RedirectStandardOutput = true;
             cleanEnvironment(info);
             info.EnvironmentVariables["PODPIS_PORT"] = port.ToString();
             info.EnvironmentVariables["PODPIS_STANDIN_HOME"] = Path.Combine(home, "standin");
             if (latestVersion != null) info.EnvironmentVariables["PODPIS_LATEST"] = latestVersion;
-            Process server = Process.Start(info);
-            servers[port] = server;
-            server.OutputDataReceived += (s, e) => { if (e.Data != null) lines.Add(e.Data); };
-            server.BeginOutputReadLine();
-            waitFor(lines, "listening", 180);
+            servers[port] = launch(info, lines, 180);
             return port;
+        }
+
+        /// <summary>
+        /// Starts a stand-in host and waits until it says that it is listening; its output lines go to lines.
+        /// </summary>
+        public static Process launch(ProcessStartInfo info, BlockingCollection<string> lines, int seconds)
+        {
+            info.UseShellExecute = false;
+            info.RedirectStandardOutput = true;
+            Process host = Process.Start(info);
+            host.OutputDataReceived += (s, e) => { if (e.Data != null) lines.Add(e.Data); };
+            host.BeginOutputReadLine();
+            waitFor(lines, "listening", seconds);
+            return host;
         }
 
         public Process startClient(string link, string proxy = null)

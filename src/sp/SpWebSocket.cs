@@ -20,6 +20,10 @@ namespace sp_net_client.sp
 				WebSocketVersion.Rfc6455, (EndPoint)null, SslProtocols.Tls | SslProtocols.Tls11 | SslProtocols.Tls12, 0);
 		}
 
+		/// <summary>
+		/// Each event forwards to the inner WebSocket, so handlers can only be attached after init
+		/// has created it.
+		/// </summary>
 		public event EventHandler Opened
 		{
 			add { webSocket.Opened += value; }

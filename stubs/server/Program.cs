@@ -12,7 +12,6 @@ using System.Net;
 using System.Net.WebSockets;
 using System.Security.Cryptography.X509Certificates;
 using System.Text;
-using System.Text.Json;
 
 var port = int.Parse(Environment.GetEnvironmentVariable("PODPIS_PORT") ?? "8443");
 var certificate = X509Certificate2.CreateFromPemFile(Environment.GetEnvironmentVariable("PODPIS_CERT"), Environment.GetEnvironmentVariable("PODPIS_KEY"));
