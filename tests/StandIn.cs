@@ -27,6 +27,7 @@ namespace QUAVAVAN.Podpis.Tests
         public readonly string digest;
         public readonly string appData;
         public readonly string programHome;
+        public readonly int port;
         private readonly Dictionary<int, Process> servers = new Dictionary<int, Process>();
         private readonly BlockingCollection<string> output = new BlockingCollection<string>();
         private static int nextPort = 18443 + Process.GetCurrentProcess().Id % 1000;
@@ -45,8 +46,6 @@ namespace QUAVAVAN.Podpis.Tests
             digest = Convert.ToBase64String(certificate.GetCertHash());
             port = start(output);
         }
-
-        public readonly int port;
 
         /// <summary>
         /// Starts a stand-in server and returns its port; its output lines go to lines.
@@ -120,15 +119,15 @@ namespace QUAVAVAN.Podpis.Tests
             waitFor(lines ?? output, room + " subscribed", 60);
         }
 
-        public static string waitFor(BlockingCollection<string> lines, string start, int seconds)
+        public static string waitFor(BlockingCollection<string> lines, string text, int seconds)
         {
             string line;
             DateTime end = DateTime.Now.AddSeconds(seconds);
             while (lines.TryTake(out line, end - DateTime.Now > TimeSpan.Zero ? end - DateTime.Now : TimeSpan.Zero))
             {
-                if (line.StartsWith(start) || start == "listening" && line.Contains(start)) return line;
+                if (line.Contains(text)) return line;
             }
-            throw new TimeoutException("Stand-in printed no line starting with " + start);
+            throw new TimeoutException("Stand-in printed no line with " + text);
         }
 
         public void verify(JObject payload, byte[] data, HashAlgorithmName hash)
