@@ -38,10 +38,18 @@ namespace QUAVAVAN.Podpis.Tests
             programHome = Directory.CreateDirectory(Path.Combine(appData, "OBNETIA", "QUAVAVAN.Podpis")).FullName;
             // Mono reads its certificate stores and trust from here, in this process and in the program's
             Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.Combine(home, "config"));
-            run("openssl req -x509 -newkey rsa:2048 -nodes -keyout user.key -out user.pem -days 30 -subj '/CN=Podpis Test User'"
-                + " && openssl x509 -in user.pem -outform DER -out user.cer"
-                + " && openssl pkcs12 -export -in user.pem -inkey user.key -out user.pfx -passout pass:test -certpbe PBE-SHA1-3DES -keypbe PBE-SHA1-3DES -macalg sha1"
-                + " && certmgr -add -c My user.cer && certmgr -importKey -c -p test My user.pfx");
+            RSAParameters key;
+            do
+            {
+                run("openssl req -x509 -newkey rsa:2048 -nodes -keyout user.key -out user.pem -days 30 -subj '/CN=Podpis Test User'"
+                    + " && openssl x509 -in user.pem -outform DER -out user.cer"
+                    + " && openssl pkcs12 -export -in user.pem -inkey user.key -out user.pfx -passout pass:test -certpbe PBE-SHA1-3DES -keypbe PBE-SHA1-3DES -macalg sha1");
+                key = ((RSA)new X509Certificate2(Path.Combine(home, "user.pfx"), "test").PrivateKey).ExportParameters(true);
+            }
+            // Mono hands a store's private key to its TLS library as DER integers padded to full length, and that library
+            // refuses a needless leading zero byte: the certificate would have no private key, so such a key is made again
+            while (new[] { key.D, key.DP, key.DQ, key.InverseQ }.Any(parameter => parameter[0] == 0 && parameter[1] < 0x80));
+            run("certmgr -add -c My user.cer && certmgr -importKey -c -p test My user.pfx");
             certificate = new X509Certificate2(Path.Combine(home, "user.cer"));
             digest = Convert.ToBase64String(certificate.GetCertHash());
             port = start(output);
@@ -69,6 +77,7 @@ namespace QUAVAVAN.Podpis.Tests
         {
             info.UseShellExecute = false;
             info.RedirectStandardOutput = true;
+            info.StandardOutputEncoding = Encoding.UTF8;
             Process host = Process.Start(info);
             host.OutputDataReceived += (s, e) => { if (e.Data != null) lines.Add(e.Data); };
             host.BeginOutputReadLine();
