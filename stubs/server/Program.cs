@@ -19,7 +19,9 @@ var builder = WebApplication.CreateBuilder(args);
 builder.Logging.ClearProviders();
 builder.WebHost.ConfigureKestrel(kestrel => kestrel.Listen(IPAddress.Loopback, port, listen => listen.UseHttps(certificate)));
 var app = builder.Build();
-app.UseWebSockets();
+// a Ping every 2 s, as servers send to keep connections open: the client's socket library may keep a frame queued
+// (SUBSCRIBE right after CONNECT) until it sends something else, and its Pong sends that frame on
+app.UseWebSockets(new WebSocketOptions { KeepAliveInterval = TimeSpan.FromSeconds(2), KeepAliveTimeout = TimeSpan.FromSeconds(30) });
 
 var rooms = new ConcurrentDictionary<string, Room>();
 Room room(string id) => rooms.GetOrAdd(id, _ => new Room(id));
