@@ -11,6 +11,7 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.Globalization;
 using System.IO;
+using System.Linq;
 using System.Net;
 using System.Reflection;
 using System.Security.Cryptography;
@@ -288,7 +289,9 @@ namespace sp_net_client
             Diagnostics diag = new Diagnostics();
             diag.osName = System.Environment.OSVersion.Platform.ToString();
             diag.osArch = System.Environment.Is64BitOperatingSystem ? "x64" : "i386";
-            diag.systemEnvironment = System.Environment.GetEnvironmentVariables();
+            // only variables that describe the system: the server, named by the launch link, gets no user paths or secrets
+            diag.systemEnvironment = new[] { "OS", "PROCESSOR_ARCHITECTURE", "PROCESSOR_ARCHITEW6432", "NUMBER_OF_PROCESSORS" }
+                .ToDictionary(name => name, name => System.Environment.GetEnvironmentVariable(name));
 
             Message diagnosticsResponse = new Message("DIAGNOSTICS", diag);
             sendCommand(diagnosticsResponse);

@@ -83,7 +83,9 @@ namespace QUAVAVAN.Podpis.Tests
             JObject payload = (JObject)standIn.answer(room, "DIAGNOSTICS")["payload"];
             Assert.Equal(Environment.OSVersion.Platform.ToString(), (string)payload["osName"]);
             Assert.Equal("x64", (string)payload["osArch"]);
-            Assert.Equal("all", (string)payload["systemEnvironment"]["MONO_IOMAP"]);
+            // the program's environment holds the user's paths (AppData): none goes to the server
+            Assert.Null(payload["systemEnvironment"]["AppData"]);
+            Assert.Null(payload["systemEnvironment"]["MONO_IOMAP"]);
         }
 
         [Theory]
