@@ -1,8 +1,10 @@
+using System;
 using System.Collections.Concurrent;
 using System.Diagnostics;
 using System.IO;
 using System.Security.Cryptography;
 using System.Text;
+using System.Threading;
 using Newtonsoft.Json.Linq;
 using Xunit;
 
@@ -37,10 +39,14 @@ namespace QUAVAVAN.Podpis.Tests
                     Assert.Contains(standIn.digest, standIn.answer("fallback", "CERTIFICATE_LIST").ToString());
                     standIn.send("fallback", "{\"command\":\"SIGN_XML\",\"payload\":{\"certificateDigest\":\"" + standIn.digest + "\",\"xmlSignedInfo\":\"<SignedInfo/>\"}}");
                     standIn.verify((JObject)standIn.answer("fallback", "SIGN_XML_RESPONSE")["payload"], Encoding.UTF8.GetBytes("<SignedInfo/>"), HashAlgorithmName.SHA1);
+                    Assert.StartsWith("CONNECT podpis.test:", StandIn.waitFor(proxyLines, "CONNECT", 1));
+                    // with no command pending the program polls every 6 s, each poll on the connection of the one before
+                    Thread.Sleep(1000);
+                    while (proxyLines.TryTake(out _)) { }
+                    Assert.Throws<TimeoutException>(() => StandIn.waitFor(proxyLines, "CONNECT", 8));
                     standIn.send("fallback", "{\"command\":\"TERMINATE_CLIENT\"}");
                     Assert.True(client.WaitForExit(30000));
                     Assert.Equal(0, client.ExitCode);
-                    Assert.StartsWith("CONNECT podpis.test:", StandIn.waitFor(proxyLines, "CONNECT", 1));
                 }
                 finally
                 {

@@ -139,11 +139,12 @@ namespace sp_net_client.sp
         private async void startPolling()
         {
             // Polling ends only on a non-success status. Exceptions are reported and the loop
-            // continues.
+            // continues. One client serves every poll, so polls share its connection.
+            HttpClient client = getHttpClient(true);
             while (true) {
                 try {
                     Log.log("Polling for the puppet master's command");
-                    HttpResponseMessage response = await getHttpClient(true).GetAsync(this.path + "/fallback/poll/" + this.roomId);
+                    HttpResponseMessage response = await client.GetAsync(this.path + "/fallback/poll/" + this.roomId);
                     if (! checkResponse(response)) {
                         break;
                     }
