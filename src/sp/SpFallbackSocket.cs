@@ -108,7 +108,7 @@ namespace sp_net_client.sp
                 return true;
             }
 
-            Error(this, new ErrorEventArgs(new HttpRequestException("The remote server returned an error: (" + (int) response.StatusCode + ") " + response.ReasonPhrase + ": " + response.Content)));
+            Error(this, new ErrorEventArgs(new HttpRequestException("The remote server returned an error: (" + (int) response.StatusCode + ") " + response.ReasonPhrase + ": " + response.Content.ReadAsStringAsync().Result)));
             return false;
         }
 
