@@ -16,14 +16,18 @@ namespace sp_net_client
             if(statusForm != null) statusForm.log(message);
 
             String logMessage = DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss") + " " + message;
-            logBuffer.WriteLine(logMessage);
-            try {
-                using (StreamWriter logFile = new StreamWriter(SP_NET_CLIENT_LOG, true))
-                {
-                    logFile.WriteLine(logMessage);
+            // socket callback threads log beside the main thread: one writer at a time
+            lock (logBuffer)
+            {
+                logBuffer.WriteLine(logMessage);
+                try {
+                    using (StreamWriter logFile = new StreamWriter(SP_NET_CLIENT_LOG, true))
+                    {
+                        logFile.WriteLine(logMessage);
+                    }
                 }
+                catch (Exception) { }
             }
-            catch (Exception) { }
         }
 
         public static void balloon(string message)
@@ -33,7 +37,10 @@ namespace sp_net_client
 
         public static String getLog()
         {
-            return logBuffer.ToString();
+            lock (logBuffer)
+            {
+                return logBuffer.ToString();
+            }
         }
     }
 }
