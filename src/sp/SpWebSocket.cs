@@ -1,6 +1,5 @@
 using AcidStomp;
 using System;
-using System.Net;
 using System.Security.Authentication;
 using SuperSocket.ClientEngine;
 using WebSocket4Net;
@@ -17,7 +16,7 @@ namespace sp_net_client.sp
 			Log.log("Server URL: " + url);
 			address = url;
 			webSocket = new WebSocket4Net.WebSocket(url, "", null, null, "", "",
-				WebSocketVersion.Rfc6455, (EndPoint)null, SslProtocols.Tls | SslProtocols.Tls11 | SslProtocols.Tls12, 0);
+				WebSocketVersion.Rfc6455, null, SslProtocols.Tls | SslProtocols.Tls11 | SslProtocols.Tls12, 0);
 		}
 
 		/// <summary>
