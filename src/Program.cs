@@ -22,7 +22,7 @@ namespace sp_net_client
         static void Main(string[] args)
         {
             AppDomain.CurrentDomain.UnhandledException += globalErrorHandler;
-            Application.ThreadException += globalErrorHandler2;
+            Application.ThreadException += threadErrorHandler;
             Application.EnableVisualStyles();
             Application.SetCompatibleTextRenderingDefault(false);
            
@@ -37,7 +37,7 @@ namespace sp_net_client
             Application.Run(statusForm);
         }
 
-        private static void globalErrorHandler2(object sender, ThreadExceptionEventArgs args)
+        private static void threadErrorHandler(object sender, ThreadExceptionEventArgs args)
         {
             Log.log("QUAVAVAN.Podpis error: " + args.Exception);
             if (args.Exception.InnerException != null)
@@ -89,9 +89,9 @@ namespace sp_net_client
 
                 QuavavanPodpisUrlParser urlParser = new QuavavanPodpisUrlParser(args[0]);
 
-                var updatedHappened = await new ClientUpdater("https://" + urlParser.server, urlParser.path).checkForUpdate();
+                var upToDate = await new ClientUpdater("https://" + urlParser.server, urlParser.path).checkForUpdate();
 
-                if (!updatedHappened)
+                if (!upToDate)
                 {
                     Environment.Exit(0);
                 }
