@@ -73,8 +73,7 @@ namespace sp_net_client
                 if (File.Exists(getUpdateFilePath()))
                 {
                     Log.log("Update file '" + getUpdateFilePath() + "' exists - product has just been updated");
-                    String echo = getStoredLaunchParameters();
-                    Process.Start(Application.ExecutablePath, echo);
+                    Process.Start(Application.ExecutablePath, getStoredLaunchParameters());
                     Environment.Exit(0);
                 }
 
