@@ -280,7 +280,7 @@ namespace sp_net_client
             catch (Exception e)
             {
                 Log.log("An exception occurred while listing user certificates!");
-                Log.log(e.Message.ToString());
+                Log.log(e.Message);
             }
         }
 
